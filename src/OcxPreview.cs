@@ -1,0 +1,212 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Runtime.InteropServices;
+using System.Threading;
+using System.Windows.Forms;
+using System.Reflection;
+
+internal static class OcxPreview
+{
+    static readonly Dictionary<string, string> Opt = new Dictionary<string, string>();
+
+    [DllImport("oleaut32.dll", CharSet = CharSet.Unicode)]
+    static extern int LoadTypeLibEx(string file, int regkind, out IntPtr lib);
+
+    static string O(string k, string d) { string v; return Opt.TryGetValue(k, out v) ? v : d; }
+    /// <summary>
+    /// The default is formatted with the invariant culture, so it parses back the same way under
+    /// any locale.
+    /// </summary>
+    static float F(string k, float d) { return float.Parse(O(k, d.ToString(System.Globalization.CultureInfo.InvariantCulture)), System.Globalization.CultureInfo.InvariantCulture); }
+
+    // CLSID des Steuerelements aus der OCX lesen (nicht hartcodiert)
+    static string ClsidAusOcx(string ocx)
+    {
+        IntPtr lib;
+        // REGKIND_NONE loads the type library without registering it.
+        int hr = LoadTypeLibEx(ocx, 2 /*REGKIND_NONE*/, out lib);
+        if (hr < 0) Marshal.ThrowExceptionForHR(hr);
+        var tl = (System.Runtime.InteropServices.ComTypes.ITypeLib)Marshal.GetTypedObjectForIUnknown(lib, typeof(System.Runtime.InteropServices.ComTypes.ITypeLib));
+        for (int i = 0; i < tl.GetTypeInfoCount(); i++)
+        {
+            System.Runtime.InteropServices.ComTypes.ITypeInfo ti;
+            tl.GetTypeInfo(i, out ti);
+            IntPtr ta;
+            ti.GetTypeAttr(out ta);
+            var a = (System.Runtime.InteropServices.ComTypes.TYPEATTR)Marshal.PtrToStructure(ta, typeof(System.Runtime.InteropServices.ComTypes.TYPEATTR));
+            Guid g = a.guid;
+            bool cls = a.typekind == System.Runtime.InteropServices.ComTypes.TYPEKIND.TKIND_COCLASS;
+            // The needed fields are copied first, because the TYPEATTR memory is invalid after
+            // release.
+            ti.ReleaseTypeAttr(ta);
+            // The first coclass in the type library is used. It is returned as an upper-case GUID
+            // in braces, the CLSID string form AxHost takes.
+            if (cls) return "{" + g.ToString().ToUpper() + "}";
+        }
+        throw new InvalidOperationException("Keine Steuerelement-Klasse in " + ocx);
+    }
+
+    [DllImport("user32.dll")] static extern IntPtr SetParent(IntPtr child, IntPtr parent);
+    [DllImport("user32.dll")] static extern int GetWindowLong(IntPtr h, int i);
+    [DllImport("user32.dll")] static extern int SetWindowLong(IntPtr h, int i, int v);
+    [DllImport("user32.dll")] static extern bool MoveWindow(IntPtr h, int x, int y, int w, int hh, bool repaint);
+
+    class OcxControl : AxHost
+    {
+        public OcxControl(string clsid) : base(clsid) { }
+        private object Ocx { get { return GetOcx(); } }
+        public void Put(string n, object v) { Ocx.GetType().InvokeMember(n, System.Reflection.BindingFlags.SetProperty, null, Ocx, new[] { v }); }
+        public void Call(string n, params object[] a) { Ocx.GetType().InvokeMember(n, System.Reflection.BindingFlags.InvokeMethod, null, Ocx, a); }
+    }
+
+    static string wartet;
+
+    [DllImport("user32.dll")] static extern bool SetLayeredWindowAttributes(IntPtr h, uint key, byte alpha, uint flags);
+
+    [STAThread]
+    static int Main(string[] a)
+    {
+        for (int i = 0; i < a.Length; i++)
+            if (a[i].StartsWith("--"))
+            {
+                // A flag with no value, or one followed by another "--" argument, becomes "1". If
+                // a key repeats, the last value wins.
+                string k = a[i].Substring(2), v = (i + 1 < a.Length && !a[i + 1].StartsWith("--")) ? a[++i] : "1";
+                Opt[k] = v;
+            }
+
+        string dir = O("eep", "");
+        if (dir != "" && System.IO.Directory.Exists(dir)) System.IO.Directory.SetCurrentDirectory(dir);
+
+        string ocx = O("ocx", "");
+        if (ocx == "" || !System.IO.File.Exists(ocx))
+        {
+            Console.WriteLine("FEHLER|Vorschau-OCX nicht gefunden");
+            return 2;
+        }
+        string clsid;
+        try { clsid = ClsidAusOcx(ocx); }
+        catch (Exception e) { Console.WriteLine("FEHLER|" + e.Message.Replace('\n', ' ')); return 2; }
+        int Width = (int)F("w", 480), Height = (int)F("h", 360);
+        var bg = Opt.ContainsKey("bg") ? Opt["bg"] : "127,255,254";
+        var bgc = bg.Split(',');
+        Color BackColor = Color.FromArgb(int.Parse(bgc[0]), int.Parse(bgc[1]), int.Parse(bgc[2]));
+        // Stores the default so that later F("dist", …) calls see it.
+        if (!Opt.ContainsKey("dist")) Opt["dist"] = "0.6";
+        Application.EnableVisualStyles();
+        var Form = new Form();
+        Form.FormBorderStyle = FormBorderStyle.FixedToolWindow;
+        Form.ShowInTaskbar = false;
+        Form.Text = O("title", "3D");
+        Form.StartPosition = FormStartPosition.Manual;
+        Form.Location = new System.Drawing.Point((int)F("x", 60), (int)F("y", 60));
+        Form.ClientSize = new System.Drawing.Size(Width, Height);
+        long parent = Opt.ContainsKey("parent") ? long.Parse(O("parent", "0")) : 0;
+        if (parent != 0) Form.FormBorderStyle = FormBorderStyle.None;
+        OcxControl Control;
+        try
+        {
+            Control = new OcxControl(clsid);
+            Control.BeginInit();
+            Control.Dock = DockStyle.Fill;
+            Form.Controls.Add(Control);
+            Control.EndInit();
+        }
+        catch (Exception e) { Console.WriteLine("FEHLER|Steuerelement nicht startbar (nicht registriert?) " + e.Message.Replace('\n', ' ')); return 3; }
+        Form.Shown += delegate
+        {
+            try { Control.Put("BackColor", ColorTranslator.ToOle(BackColor)); } catch { }
+            if (parent != 0)
+            {
+                // Eingebettet: eigenes Fenster ohne Rahmen in das Elternfenster umhaengen
+                int st = GetWindowLong(Form.Handle, -16);
+                // With -16 as GWL_STYLE, this sets WS_CHILD and clears WS_POPUP before SetParent,
+                // so the form behaves as a child window of the host.
+                st = (st | 0x40000000) & ~unchecked((int)0x80000000);
+                SetWindowLong(Form.Handle, -16, st);
+                SetParent(Form.Handle, new IntPtr(parent));
+                MoveWindow(Form.Handle, 0, 0, Width, Height, true);
+            }
+            if (Opt.ContainsKey("key"))
+            {
+                int ex = GetWindowLong(Form.Handle, -20);
+                // Adds WS_EX_LAYERED to the extended style (-20), which SetLayeredWindowAttributes
+                // needs before it has any effect.
+                SetWindowLong(Form.Handle, -20, ex | 0x00080000);
+                // Flag 0x1 is LWA_COLORKEY: pixels matching the key colour given here are drawn
+                // transparent.
+                SetLayeredWindowAttributes(Form.Handle, 0, 0, 0x1);
+            }
+            new Thread(() =>
+            {
+                string line;
+                // ReadLine returns null at end of input, which ends the loop the same way as QUIT.
+                while ((line = Console.In.ReadLine()) != null)
+                {
+                    if (line.StartsWith("QUIT")) break;
+                    if (line.StartsWith("SIZE|"))
+                    {
+                        var s = line.Split('|');
+                        int NewWidth = int.Parse(s[1]), NewHeight = int.Parse(s[2]);
+                        // The reader thread must not touch the form, so every change is marshalled
+                        // to the UI thread.
+                        Form.BeginInvoke((Action)(() => MoveWindow(Form.Handle, 0, 0, NewWidth, NewHeight, true)));
+                    }
+                    else if (line.StartsWith("PUT|"))
+                    {
+                        var s = line.Split('|');
+                        string PropertyName = s[1];
+                        // A value prefix of 'i' sends an int and any other prefix sends a short,
+                        // e.g. "PUT|Name|i5" gives int 5 and "PUT|Name|s5" gives short 5.
+                        object val = s[2][0] == 'i' ? (object)int.Parse(s[2].Substring(1)) : (object)short.Parse(s[2].Substring(1));
+                        Form.BeginInvoke((Action)(() => { try { Control.Put(PropertyName, val); Console.WriteLine("PUT ok " + PropertyName); } catch (Exception ex) { Console.WriteLine("FEHLER|" + PropertyName + " " + (ex.InnerException == null ? ex.Message : ex.InnerException.Message)); } }));
+                    }
+                    else if (line.StartsWith("CMD|"))
+                    {
+                        var s = line.Split('|');
+                        string CommandName = s[1];
+                        // A prefix of 'f' sends an invariant-culture float such as "f0.6", and
+                        // anything else sends a short.
+                        object val = s[2][0] == 'f' ? (object)float.Parse(s[2].Substring(1), System.Globalization.CultureInfo.InvariantCulture) : (object)short.Parse(s[2].Substring(1));
+                        Form.BeginInvoke((Action)(() => { try { Control.Call(CommandName, val); Console.WriteLine("CMD ok " + CommandName); } catch (Exception ex) { Console.WriteLine("FEHLER|" + CommandName + " " + (ex.InnerException == null ? ex.Message : ex.InnerException.Message)); } }));
+                    }
+                    else if (line.StartsWith("LOAD|"))
+                    {
+                        // Only the newest requested path is kept here. Each queued invocation
+                        // takes it out and clears it, so a burst of LOAD lines loads just the last
+                        // file and the remaining invocations find null and return.
+                        Interlocked.Exchange(ref wartet, line.Substring(5));
+                        Form.BeginInvoke((Action)(() =>
+                        {
+                            string todo = Interlocked.Exchange(ref wartet, null);
+                            if (todo == null) return;
+                            try
+                            {
+                                Form.Controls.Remove(Control);
+                                Control.Dispose();
+                                Control = new OcxControl(clsid);
+                                Control.BeginInit();
+                                Control.Dock = DockStyle.Fill;
+                                Form.Controls.Add(Control);
+                                Control.EndInit();
+                                try { Control.Put("BackColor", ColorTranslator.ToOle(BackColor)); } catch { }
+                                Control.Call("EnableCustomTransform", (short)0);
+                                Control.Call("EnableAutoRotate", (short)1);
+                                Control.Put("FileName", todo);
+                                Control.Call("SetDistanceY", F("dist", 0.6f));
+                                Console.WriteLine("OK|" + todo);
+                            }
+                            catch (Exception ex) { Console.WriteLine("FEHLER|" + (ex.InnerException == null ? ex.Message : ex.InnerException.Message).Replace('\n', ' ')); }
+                        }));
+                    }
+                }
+                // Ends the whole process, including the message loop still running in
+                // Application.Run.
+                Environment.Exit(0);
+            }) { IsBackground = true }.Start();
+        };
+        Application.Run(Form);
+        return 0;
+    }
+}
