@@ -134,9 +134,9 @@ internal static class OcxPreview
                 // Adds WS_EX_LAYERED to the extended style (-20), which SetLayeredWindowAttributes
                 // needs before it has any effect.
                 SetWindowLong(Form.Handle, -20, ex | 0x00080000);
-                // Flag 0x1 is LWA_COLORKEY: pixels matching the key colour given here are drawn
+                // Flag 0x1 is LWA_COLORKEY: pixels in the background colour are drawn
                 // transparent.
-                SetLayeredWindowAttributes(Form.Handle, 0, 0, 0x1);
+                SetLayeredWindowAttributes(Form.Handle, (uint)ColorTranslator.ToWin32(BackColor), 0, 0x1);
             }
             new Thread(() =>
             {
