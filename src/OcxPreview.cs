@@ -28,6 +28,8 @@ internal static class OcxPreview
         int hr = LoadTypeLibEx(ocx, 2 /*REGKIND_NONE*/, out lib);
         if (hr < 0) Marshal.ThrowExceptionForHR(hr);
         var tl = (System.Runtime.InteropServices.ComTypes.ITypeLib)Marshal.GetTypedObjectForIUnknown(lib, typeof(System.Runtime.InteropServices.ComTypes.ITypeLib));
+        // The wrapper holds its own reference, so the one LoadTypeLibEx handed out is released here.
+        Marshal.Release(lib);
         for (int i = 0; i < tl.GetTypeInfoCount(); i++)
         {
             System.Runtime.InteropServices.ComTypes.ITypeInfo ti;
