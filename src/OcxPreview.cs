@@ -90,55 +90,55 @@ internal static class OcxPreview
         string clsid;
         try { clsid = ClsidAusOcx(ocx); }
         catch (Exception e) { Console.WriteLine("FEHLER|" + e.Message.Replace('\n', ' ')); return 2; }
-        int Width = (int)F("w", 480), Height = (int)F("h", 360);
+        int width = (int)F("w", 480), height = (int)F("h", 360);
         var bg = Opt.ContainsKey("bg") ? Opt["bg"] : "127,255,254";
         var bgc = bg.Split(',');
-        Color BackColor = Color.FromArgb(int.Parse(bgc[0]), int.Parse(bgc[1]), int.Parse(bgc[2]));
+        Color backColor = Color.FromArgb(int.Parse(bgc[0]), int.Parse(bgc[1]), int.Parse(bgc[2]));
         // Stores the default so that later F("dist", …) calls see it.
         if (!Opt.ContainsKey("dist")) Opt["dist"] = "0.6";
         Application.EnableVisualStyles();
-        var Form = new Form();
-        Form.FormBorderStyle = FormBorderStyle.FixedToolWindow;
-        Form.ShowInTaskbar = false;
-        Form.Text = O("title", "3D");
-        Form.StartPosition = FormStartPosition.Manual;
-        Form.Location = new System.Drawing.Point((int)F("x", 60), (int)F("y", 60));
-        Form.ClientSize = new System.Drawing.Size(Width, Height);
+        var form = new Form();
+        form.FormBorderStyle = FormBorderStyle.FixedToolWindow;
+        form.ShowInTaskbar = false;
+        form.Text = O("title", "3D");
+        form.StartPosition = FormStartPosition.Manual;
+        form.Location = new System.Drawing.Point((int)F("x", 60), (int)F("y", 60));
+        form.ClientSize = new System.Drawing.Size(width, height);
         long parent = Opt.ContainsKey("parent") ? long.Parse(O("parent", "0")) : 0;
-        if (parent != 0) Form.FormBorderStyle = FormBorderStyle.None;
-        OcxControl Control;
+        if (parent != 0) form.FormBorderStyle = FormBorderStyle.None;
+        OcxControl control;
         try
         {
-            Control = new OcxControl(clsid);
-            Control.BeginInit();
-            Control.Dock = DockStyle.Fill;
-            Form.Controls.Add(Control);
-            Control.EndInit();
+            control = new OcxControl(clsid);
+            control.BeginInit();
+            control.Dock = DockStyle.Fill;
+            form.Controls.Add(control);
+            control.EndInit();
         }
         catch (Exception e) { Console.WriteLine("FEHLER|Steuerelement nicht startbar (nicht registriert?) " + e.Message.Replace('\n', ' ')); return 3; }
-        Form.Shown += delegate
+        form.Shown += delegate
         {
-            try { Control.Put("BackColor", ColorTranslator.ToOle(BackColor)); } catch { }
+            try { control.Put("BackColor", ColorTranslator.ToOle(backColor)); } catch { }
             if (parent != 0)
             {
                 // Eingebettet: eigenes Fenster ohne Rahmen in das Elternfenster umhaengen
-                int st = GetWindowLong(Form.Handle, -16);
+                int st = GetWindowLong(form.Handle, -16);
                 // With -16 as GWL_STYLE, this sets WS_CHILD and clears WS_POPUP before SetParent,
                 // so the form behaves as a child window of the host.
                 st = (st | 0x40000000) & ~unchecked((int)0x80000000);
-                SetWindowLong(Form.Handle, -16, st);
-                SetParent(Form.Handle, new IntPtr(parent));
-                MoveWindow(Form.Handle, 0, 0, Width, Height, true);
+                SetWindowLong(form.Handle, -16, st);
+                SetParent(form.Handle, new IntPtr(parent));
+                MoveWindow(form.Handle, 0, 0, width, height, true);
             }
             if (Opt.ContainsKey("key"))
             {
-                int ex = GetWindowLong(Form.Handle, -20);
+                int ex = GetWindowLong(form.Handle, -20);
                 // Adds WS_EX_LAYERED to the extended style (-20), which SetLayeredWindowAttributes
                 // needs before it has any effect.
-                SetWindowLong(Form.Handle, -20, ex | 0x00080000);
+                SetWindowLong(form.Handle, -20, ex | 0x00080000);
                 // Flag 0x1 is LWA_COLORKEY: pixels in the background colour are drawn
                 // transparent.
-                SetLayeredWindowAttributes(Form.Handle, (uint)ColorTranslator.ToWin32(BackColor), 0, 0x1);
+                SetLayeredWindowAttributes(form.Handle, (uint)ColorTranslator.ToWin32(backColor), 0, 0x1);
             }
             new Thread(() =>
             {
@@ -150,28 +150,28 @@ internal static class OcxPreview
                     if (line.StartsWith("SIZE|"))
                     {
                         var s = line.Split('|');
-                        int NewWidth = int.Parse(s[1]), NewHeight = int.Parse(s[2]);
+                        int newWidth = int.Parse(s[1]), newHeight = int.Parse(s[2]);
                         // The reader thread must not touch the form, so every change is marshalled
                         // to the UI thread.
-                        Form.BeginInvoke((Action)(() => MoveWindow(Form.Handle, 0, 0, NewWidth, NewHeight, true)));
+                        form.BeginInvoke((Action)(() => MoveWindow(form.Handle, 0, 0, newWidth, newHeight, true)));
                     }
                     else if (line.StartsWith("PUT|"))
                     {
                         var s = line.Split('|');
-                        string PropertyName = s[1];
+                        string propertyName = s[1];
                         // A value prefix of 'i' sends an int and any other prefix sends a short,
                         // e.g. "PUT|Name|i5" gives int 5 and "PUT|Name|s5" gives short 5.
                         object val = s[2][0] == 'i' ? (object)int.Parse(s[2].Substring(1)) : (object)short.Parse(s[2].Substring(1));
-                        Form.BeginInvoke((Action)(() => { try { Control.Put(PropertyName, val); Console.WriteLine("PUT ok " + PropertyName); } catch (Exception ex) { Console.WriteLine("FEHLER|" + PropertyName + " " + (ex.InnerException == null ? ex.Message : ex.InnerException.Message)); } }));
+                        form.BeginInvoke((Action)(() => { try { control.Put(propertyName, val); Console.WriteLine("PUT ok " + propertyName); } catch (Exception ex) { Console.WriteLine("FEHLER|" + propertyName + " " + (ex.InnerException == null ? ex.Message : ex.InnerException.Message)); } }));
                     }
                     else if (line.StartsWith("CMD|"))
                     {
                         var s = line.Split('|');
-                        string CommandName = s[1];
+                        string commandName = s[1];
                         // A prefix of 'f' sends an invariant-culture float such as "f0.6", and
                         // anything else sends a short.
                         object val = s[2][0] == 'f' ? (object)float.Parse(s[2].Substring(1), System.Globalization.CultureInfo.InvariantCulture) : (object)short.Parse(s[2].Substring(1));
-                        Form.BeginInvoke((Action)(() => { try { Control.Call(CommandName, val); Console.WriteLine("CMD ok " + CommandName); } catch (Exception ex) { Console.WriteLine("FEHLER|" + CommandName + " " + (ex.InnerException == null ? ex.Message : ex.InnerException.Message)); } }));
+                        form.BeginInvoke((Action)(() => { try { control.Call(commandName, val); Console.WriteLine("CMD ok " + commandName); } catch (Exception ex) { Console.WriteLine("FEHLER|" + commandName + " " + (ex.InnerException == null ? ex.Message : ex.InnerException.Message)); } }));
                     }
                     else if (line.StartsWith("LOAD|"))
                     {
@@ -179,24 +179,24 @@ internal static class OcxPreview
                         // takes it out and clears it, so a burst of LOAD lines loads just the last
                         // file and the remaining invocations find null and return.
                         Interlocked.Exchange(ref wartet, line.Substring(5));
-                        Form.BeginInvoke((Action)(() =>
+                        form.BeginInvoke((Action)(() =>
                         {
                             string todo = Interlocked.Exchange(ref wartet, null);
                             if (todo == null) return;
                             try
                             {
-                                Form.Controls.Remove(Control);
-                                Control.Dispose();
-                                Control = new OcxControl(clsid);
-                                Control.BeginInit();
-                                Control.Dock = DockStyle.Fill;
-                                Form.Controls.Add(Control);
-                                Control.EndInit();
-                                try { Control.Put("BackColor", ColorTranslator.ToOle(BackColor)); } catch { }
-                                Control.Call("EnableCustomTransform", (short)0);
-                                Control.Call("EnableAutoRotate", (short)1);
-                                Control.Put("FileName", todo);
-                                Control.Call("SetDistanceY", F("dist", 0.6f));
+                                form.Controls.Remove(control);
+                                control.Dispose();
+                                control = new OcxControl(clsid);
+                                control.BeginInit();
+                                control.Dock = DockStyle.Fill;
+                                form.Controls.Add(control);
+                                control.EndInit();
+                                try { control.Put("BackColor", ColorTranslator.ToOle(backColor)); } catch { }
+                                control.Call("EnableCustomTransform", (short)0);
+                                control.Call("EnableAutoRotate", (short)1);
+                                control.Put("FileName", todo);
+                                control.Call("SetDistanceY", F("dist", 0.6f));
                                 Console.WriteLine("OK|" + todo);
                             }
                             catch (Exception ex) { Console.WriteLine("FEHLER|" + (ex.InnerException == null ? ex.Message : ex.InnerException.Message).Replace('\n', ' ')); }
@@ -208,7 +208,7 @@ internal static class OcxPreview
                 Environment.Exit(0);
             }) { IsBackground = true }.Start();
         };
-        Application.Run(Form);
+        Application.Run(form);
         return 0;
     }
 }
