@@ -58,8 +58,8 @@ internal static class OcxPreview
     {
         public OcxControl(string clsid) : base(clsid) { }
         private object Ocx { get { return GetOcx(); } }
-        public void Put(string n, object v) { Ocx.GetType().InvokeMember(n, System.Reflection.BindingFlags.SetProperty, null, Ocx, new[] { v }); }
-        public void Call(string n, params object[] a) { Ocx.GetType().InvokeMember(n, System.Reflection.BindingFlags.InvokeMethod, null, Ocx, a); }
+        public void Put(string n, object v) { Ocx.GetType().InvokeMember(n, BindingFlags.SetProperty, null, Ocx, new[] { v }); }
+        public void Call(string n, params object[] a) { Ocx.GetType().InvokeMember(n, BindingFlags.InvokeMethod, null, Ocx, a); }
     }
 
     static string wartet;
@@ -91,7 +91,7 @@ internal static class OcxPreview
         try { clsid = ClsidAusOcx(ocx); }
         catch (Exception e) { Console.WriteLine("FEHLER|" + e.Message.Replace('\n', ' ')); return 2; }
         int width = (int)F("w", 480), height = (int)F("h", 360);
-        var bg = Opt.ContainsKey("bg") ? Opt["bg"] : "127,255,254";
+        var bg = O("bg", "127,255,254");
         var bgc = bg.Split(',');
         Color backColor = Color.FromArgb(int.Parse(bgc[0]), int.Parse(bgc[1]), int.Parse(bgc[2]));
         // Stores the default so that later F("dist", …) calls see it.
@@ -102,9 +102,9 @@ internal static class OcxPreview
         form.ShowInTaskbar = false;
         form.Text = O("title", "3D");
         form.StartPosition = FormStartPosition.Manual;
-        form.Location = new System.Drawing.Point((int)F("x", 60), (int)F("y", 60));
-        form.ClientSize = new System.Drawing.Size(width, height);
-        long parent = Opt.ContainsKey("parent") ? long.Parse(O("parent", "0")) : 0;
+        form.Location = new Point((int)F("x", 60), (int)F("y", 60));
+        form.ClientSize = new Size(width, height);
+        long parent = long.Parse(O("parent", "0"));
         if (parent != 0) form.FormBorderStyle = FormBorderStyle.None;
         OcxControl control;
         try
@@ -161,7 +161,7 @@ internal static class OcxPreview
                         string propertyName = s[1];
                         // A value prefix of 'i' sends an int and any other prefix sends a short,
                         // e.g. "PUT|Name|i5" gives int 5 and "PUT|Name|s5" gives short 5.
-                        object val = s[2][0] == 'i' ? (object)int.Parse(s[2].Substring(1)) : (object)short.Parse(s[2].Substring(1));
+                        object val = s[2][0] == 'i' ? (object)int.Parse(s[2].Substring(1)) : short.Parse(s[2].Substring(1));
                         form.BeginInvoke((Action)(() => { try { control.Put(propertyName, val); Console.WriteLine("PUT ok " + propertyName); } catch (Exception ex) { Console.WriteLine("FEHLER|" + propertyName + " " + (ex.InnerException == null ? ex.Message : ex.InnerException.Message)); } }));
                     }
                     else if (line.StartsWith("CMD|"))
@@ -170,7 +170,7 @@ internal static class OcxPreview
                         string commandName = s[1];
                         // A prefix of 'f' sends an invariant-culture float such as "f0.6", and
                         // anything else sends a short.
-                        object val = s[2][0] == 'f' ? (object)float.Parse(s[2].Substring(1), System.Globalization.CultureInfo.InvariantCulture) : (object)short.Parse(s[2].Substring(1));
+                        object val = s[2][0] == 'f' ? (object)float.Parse(s[2].Substring(1), System.Globalization.CultureInfo.InvariantCulture) : short.Parse(s[2].Substring(1));
                         form.BeginInvoke((Action)(() => { try { control.Call(commandName, val); Console.WriteLine("CMD ok " + commandName); } catch (Exception ex) { Console.WriteLine("FEHLER|" + commandName + " " + (ex.InnerException == null ? ex.Message : ex.InnerException.Message)); } }));
                     }
                     else if (line.StartsWith("LOAD|"))
